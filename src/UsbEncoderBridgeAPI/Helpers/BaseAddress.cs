@@ -1,0 +1,33 @@
+namespace UsbEncoderBridgeAPI.Helpers;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Hosting;
+
+public static class BaseAddress
+{
+    /// <summary>
+    /// Picks the API root by hosting environment. Staging and Production both get the live address.
+    /// </summary>
+    public static string StandaloneBase(IWebHostEnvironment webHostEnvironment)
+    {
+        /**
+         * Cleaner way of switching base address and environment specific code. 
+         */
+
+        // Default
+        string apiBaseAdress = "";
+
+        // Namespace specific static base address.
+        if (webHostEnvironment.IsDevelopment())
+        {
+            apiBaseAdress = "http://localhost:5119"; // Local API path. Dev use.
+
+        } else {
+            
+            apiBaseAdress = "https://hms.example" ; // Live API path.
+        }
+
+        return apiBaseAdress;
+
+
+    }
+}
