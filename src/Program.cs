@@ -4,9 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Serialization;
-using UsbEncoderBridgeAPI.Excel;
 using UsbEncoderBridgeAPI.Helper;
-using UsbEncoderBridgeAPI.Services;
 using static UsbEncoderBridgeAPI.Helper.ProUsbHelper;
 
 

@@ -6,8 +6,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
 using UsbEncoderBridgeAPI.Helpers;
-using UsbEncoderBridgeAPI.Services;
-using static UsbEncoderBridgeAPI.Excel.Helper.GeneratedSaleExcelHelper;
 
 namespace UsbEncoderBridgeAPI.Helper
 {
@@ -38,7 +36,7 @@ namespace UsbEncoderBridgeAPI.Helper
 					var zipPath = Path.Combine(AppContext.BaseDirectory, "ngrok.zip");
 					var data = await client.GetByteArrayAsync(zipUrl);
 					await File.WriteAllBytesAsync(zipPath, data);
-					System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, AppContext.BaseDirectory, true);
+					System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, Path.GetDirectoryName(Path.GetFullPath(NgrokPath)), true);
 					File.Delete(zipPath);
 					Console.WriteLine("✅ ngrok downloaded successfully.");
 				}

@@ -24,6 +24,14 @@ namespace UsbEncoderBridgeAPI.Helper
         private const int HotelId = 1;
         private const int CardIndex = 1;
 
+        /// <summary>
+        /// Result codes of the native calls. 0 is success; any other value is the library's error code.
+        /// </summary>
+        public enum RetVal
+        {
+            RET_SUCCEED = 0
+        }
+
         public ProUsbHelper(IWebHostEnvironment webHostEnvironment)
         {
             WebHostEnvironment = webHostEnvironment;
