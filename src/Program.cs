@@ -46,7 +46,7 @@ public class Program
 		app.MapPost("/api/verifycard", (ProUsbHelper.VerifyCardRequest req) =>
 		{
 			int hotelId = req.hotelId;
-			string roomNumber = req.RoomNumber;
+			string roomNumber = req.RoomNumber ?? "";
 			if (roomNumber.Length == 1)
 			{
 				roomNumber = "000" + roomNumber;
@@ -91,20 +91,20 @@ public class Program
 
 				// validate room number 
 				// guest lock number
-				byte[] GuestLockNo = Encoding.ASCII.GetBytes(roomNumber);
+				byte[] GuestLockNo = new byte[16];
 
 				ret = ProUsbHelper.GetGuestLockNoByCardDataStr(hotelId, cardData, GuestLockNo);
 
 				// if room number does not match reject the request
 				if (ret == (int)RetVal.RET_SUCCEED)
 				{
-					string GuestLockNoStr = Encoding.ASCII.GetString(GuestLockNo).ToString();
-					if (GuestLockNoStr != roomNumber)
+					string GuestLockNoStr = Encoding.ASCII.GetString(GuestLockNo).TrimEnd('\0');
+					if (GuestLockNoStr != roomNumber.PadRight(8, '0'))
 					{
 						Console.WriteLine($"Configured Room Number On The Detected RFID Card is not {roomNumber}");
 						return 2;
 					}
-					Console.WriteLine($"Guest LockNo: {Encoding.ASCII.GetString(GuestLockNo).ToString()}");
+					Console.WriteLine($"Guest LockNo: {GuestLockNoStr}");
 				}
 				// return invalid room number if other return value
 				else
@@ -166,49 +166,56 @@ public class Program
 				return;
 			}
 			Console.WriteLine("USB initialized.");
-
-			// Read card
-			byte[] readBuf = new byte[1024];
-			retVal = ProUsbHelper.ReadCard(encoderId, readBuf);
-			if (retVal != (int)ProUsbHelper.RetVal.RET_SUCCEED)
+			try
 			{
-				Console.WriteLine($"ReadCard failed: {retVal}");
-				
-				return;
-			}
 
-			// Convert byte[] to a .NET string (assuming null-terminated char data)
-			string cardData = ProUsbHelper.BytesToNullTerminatedString(readBuf);
-			if (string.IsNullOrEmpty(cardData))
-			{
-				Console.WriteLine("No card data returned.");
+				// Read card
+				byte[] readBuf = new byte[1024];
+				retVal = ProUsbHelper.ReadCard(encoderId, readBuf);
+				if (retVal != (int)ProUsbHelper.RetVal.RET_SUCCEED)
+				{
+					Console.WriteLine($"ReadCard failed: {retVal}");
 				
-				return;
-			}
+					return;
+				}
 
-			Console.WriteLine("Card data (raw):");
-			Console.WriteLine(cardData);
+				// Convert byte[] to a .NET string (assuming null-terminated char data)
+				string cardData = ProUsbHelper.BytesToNullTerminatedString(readBuf);
+				if (string.IsNullOrEmpty(cardData))
+				{
+					Console.WriteLine("No card data returned.");
+				
+					return;
+				}
+
+				Console.WriteLine("Card data (raw):");
+				Console.WriteLine(cardData);
 			
-			// Convert to ASCII bytes (adjust encoding if card stores other encoding)
-			byte[] cardDataBytes = Encoding.ASCII.GetBytes(cardData);
+				// Convert to ASCII bytes (adjust encoding if card stores other encoding)
+				byte[] cardDataBytes = Encoding.ASCII.GetBytes(cardData);
 
-			// Ensure null-termination (DLL expects C-style string)
-			byte[] cardDataForDll = new byte[cardDataBytes.Length + 1];
-			Array.Copy(cardDataBytes, cardDataForDll, cardDataBytes.Length);
-			cardDataForDll[cardDataForDll.Length - 1] = 0; // null terminator
+				// Ensure null-termination (DLL expects C-style string)
+				byte[] cardDataForDll = new byte[cardDataBytes.Length + 1];
+				Array.Copy(cardDataBytes, cardDataForDll, cardDataBytes.Length);
+				cardDataForDll[cardDataForDll.Length - 1] = 0; // null terminator
 
-			// Call CardErase
-			retVal = ProUsbHelper.CardErase(encoderId, wrongKeyID, cardDataForDll);
-			if (retVal == (int)ProUsbHelper.RetVal.RET_SUCCEED)
-			{
-				Console.WriteLine("CardErase succeeded (card erased).");
+				// Call CardErase
+				retVal = ProUsbHelper.CardErase(encoderId, wrongKeyID, cardDataForDll);
+				if (retVal == (int)ProUsbHelper.RetVal.RET_SUCCEED)
+				{
+					Console.WriteLine("CardErase succeeded (card erased).");
 								
-				ProUsbHelper.CreateBeep();
-			}
-			else
-			{
-				Console.WriteLine($"CardErase failed: {retVal}");
+					ProUsbHelper.CreateBeep();
+				}
+				else
+				{
+					Console.WriteLine($"CardErase failed: {retVal}");
 				
+				}
+			}
+			finally
+			{
+				ProUsbHelper.CloseUSB(encoderId);
 			}
 		});
 

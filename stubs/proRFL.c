@@ -9,7 +9,8 @@
  * EDate (10) and LockNo (8), the last three as ASCII. A blank card is 74 '0's.
  *
  * Codes: 0 success;
- *   1 port: initializeUSB with a d12 other than 1 (USB), or a card call on a port not open;
+ *   1 port: initializeUSB with a d12 other than 1 (USB) or while the port is still open (held
+ *     since an initializeUSB with no CloseUSB), or a card call on a port not open;
  *   4 no card: card.txt is missing;
  *   5 write: card.txt can't be written;
  *   6 data: the card data string is not a card record;
@@ -94,7 +95,7 @@ static int write_card(const char *data)
 
 int initializeUSB(unsigned char d12)
 {
-    if (d12 != 1) return ERR_PORT;
+    if (d12 != 1 || port_open) return ERR_PORT;
     port_open = 1;
     return OK;
 }

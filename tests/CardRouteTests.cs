@@ -113,5 +113,8 @@ public class CardRouteTests : IClassFixture<WebApplicationFactory<Program>>, IDi
 
         LayCard(Blank);
         Assert.Equal(3, await Verify(1, "101"));
+
+        await WriteCard("10123");
+        Assert.Equal(2, await Verify(1, "1012"));
     }
 }

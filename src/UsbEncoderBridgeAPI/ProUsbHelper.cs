@@ -153,19 +153,19 @@ namespace UsbEncoderBridgeAPI
                     Console.WriteLine("card type: " + cardTypeSb.ToString());
 
                     // Example: get guest LLock No
-                    var lockNoRaw = Encoding.ASCII.GetBytes(RoomNumber); // buffer for lock number (reduced from 16 to preserve the RoomNumber provided paramater)
+                    var lockNoRaw = new byte[16]; // buffer for lock number, empty so no byte of RoomNumber is left in it
 
                     int getResult = GetGuestLockNoByCardDataStr(hotelId, cardHex, lockNoRaw);
                     if (getResult == 0)
                     {
                         // MARSHAL the byte[] back to C#
-                        string RoomNumberResult = Encoding.ASCII.GetString(lockNoRaw).ToString();
+                        string RoomNumberResult = Encoding.ASCII.GetString(lockNoRaw).TrimEnd('\0');
                         if (RoomNumberResult != RoomNumber)
                         {
                             Console.WriteLine($"Configured Room Number On The Detected RFID Card is not {RoomNumber}");
                             return 2;
                         }
-                        Console.WriteLine("Guest LockNo: " + Encoding.ASCII.GetString(lockNoRaw).ToString());
+                        Console.WriteLine("Guest LockNo: " + RoomNumberResult);
                     }
                     else
                     {
@@ -255,7 +255,7 @@ namespace UsbEncoderBridgeAPI
             int pdoors = 0;          // This should define number of doors the guest card has access to 1-255 see hoteconfiguration table
 
             // Need a way to Verify the card before writing to card information
-            int rc = VerifyCard(1, "101");
+            int rc = VerifyCard(1, RoomNumber);
             //It is an RFID usb reader so ignore all other returns they are general encoder errors
             if (rc == 3)
             {
@@ -294,7 +294,7 @@ namespace UsbEncoderBridgeAPI
             if (rc == 0)
             {
                 CreateBeep(usbDetectedKey, rc);
-                VerifyCard(1, "0101");
+                VerifyCard(1, RoomNumber);
             }
             return rc;
 
@@ -383,46 +383,53 @@ namespace UsbEncoderBridgeAPI
                 return;
             }
             Console.WriteLine("USB initialized.");
-
-            // Read raw card bytes
-            byte[] rawBytes = new byte[1024]; // typical max size
-            // This uses the byte[] overload of ReadCard. Whatever the encoder returns is cut at
-            // the first zero byte below, so unused buffer space is ignored.
-            rc = ReadCard(usbType, rawBytes);
-            if (rc != 0)
+            try
             {
-                Console.WriteLine($"Read Card failed: {rc}");
-                return;
+
+                // Read raw card bytes
+                byte[] rawBytes = new byte[1024]; // typical max size
+                // This uses the byte[] overload of ReadCard. Whatever the encoder returns is cut at
+                // the first zero byte below, so unused buffer space is ignored.
+                rc = ReadCard(usbType, rawBytes);
+                if (rc != 0)
+                {
+                    Console.WriteLine($"Read Card failed: {rc}");
+                    return;
+                }
+
+                // Convert to .NET string
+                // rawAscii = encoding of raw bytes
+                string rawAscii = BytesToNullTerminatedString(rawBytes);
+                // An empty card or a read with no data stops here, before CardErase is called.
+                if (string.IsNullOrEmpty(rawAscii))
+                {
+                    Console.WriteLine("No card data returned.");
+                    return;
+                }
+
+                Console.WriteLine("Card data (raw):");
+                Console.WriteLine(rawAscii);
+
+                // Create an array from the ASCII bytes (preserves every byte)
+                // DONT Remove any extra character use the value exactly.
+                byte[] buf = Encoding.ASCII.GetBytes(rawAscii);
+
+                // Copy into an array one byte longer and add null terminator
+                byte[] buffData = new byte[buf.Length + 1];
+                Array.Copy(buf, buffData, buf.Length);
+                buffData[buffData.Length - 1] = 0x00; // ensure null termination
+
+                // send the read data back to the encoder to erase it
+                rc = CardErase(usbType, dlsCoID, buffData);
+                // Only a successful erase is signalled with a beep; failures are not logged.
+                if (rc == 0)
+                {
+                    CreateBeep(usbType, rc);
+                }
             }
-
-            // Convert to .NET string
-            // rawAscii = encoding of raw bytes
-            string rawAscii = BytesToNullTerminatedString(rawBytes);
-            // An empty card or a read with no data stops here, before CardErase is called.
-            if (string.IsNullOrEmpty(rawAscii))
+            finally
             {
-                Console.WriteLine("No card data returned.");
-                return;
-            }
-
-            Console.WriteLine("Card data (raw):");
-            Console.WriteLine(rawAscii);
-
-            // Create an array from the ASCII bytes (preserves every byte)
-            // DONT Remove any extra character use the value exactly.
-            byte[] buf = Encoding.ASCII.GetBytes(rawAscii);
-
-            // Copy into an array one byte longer and add null terminator
-            byte[] buffData = new byte[buf.Length + 1];
-            Array.Copy(buf, buffData, buf.Length);
-            buffData[buffData.Length - 1] = 0x00; // ensure null termination
-
-            // send the read data back to the encoder to erase it
-            rc = CardErase(usbType, dlsCoID, buffData);
-            // Only a successful erase is signalled with a beep; failures are not logged.
-            if (rc == 0)
-            {
-                CreateBeep(usbType, rc);
+                CloseUSB(usbType);
             }
         }
         /// <summary>

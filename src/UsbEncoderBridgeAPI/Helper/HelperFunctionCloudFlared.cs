@@ -67,11 +67,12 @@ namespace UsbEncoderBridgeAPI.Helper
                     return;
                 }
 
-                // 3️⃣ Capture public URL from cloudflared logs
+                // 3️⃣ Capture public URL from cloudflared logs, which it writes to stderr
+                process.BeginOutputReadLine();
                 string publicUrl = null;
-                while (!process.StandardOutput.EndOfStream)
+                while (!process.StandardError.EndOfStream)
                 {
-                    var line = await process.StandardOutput.ReadLineAsync();
+                    var line = await process.StandardError.ReadLineAsync();
                     if (line == null) break;
 
                     Console.WriteLine(line);
@@ -82,6 +83,8 @@ namespace UsbEncoderBridgeAPI.Helper
                         break;
                     }
                 }
+                // keep reading its log, or it blocks once the pipe is full
+                _ = process.StandardError.BaseStream.CopyToAsync(Stream.Null);
 
                 if (publicUrl == null)
                 {

@@ -57,6 +57,7 @@ namespace UsbEncoderBridgeAPI.Helper
 					CreateNoWindow = true
 				};
 				var process = Process.Start(startInfo);
+				process.BeginOutputReadLine(); // keep reading ngrok's log, or it blocks once the pipe is full
 
 				// Wait for ngrok API to be ready
 				string publicUrl = null;
@@ -71,7 +72,7 @@ namespace UsbEncoderBridgeAPI.Helper
 							.GetProperty("tunnels")[0]
 							.GetProperty("public_url")
 							.GetString();
-						await NotifyServerAsync(publicUrl ,passcode.ToLower().Trim());
+						await NotifyServerAsync(publicUrl ,passcode?.ToLower().Trim());
 						Console.WriteLine("tunnel started....");
 						return; // Success!
 					}
@@ -84,7 +85,7 @@ namespace UsbEncoderBridgeAPI.Helper
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine($"❌ Error starting tunnel:");
+				Console.WriteLine($"❌ Error starting tunnel: {ex.Message}");
 			}
 		}
 
@@ -123,10 +124,11 @@ namespace UsbEncoderBridgeAPI.Helper
 
 				};
 				var response = await http.PostAsJsonAsync(url, payload);
+				response.EnsureSuccessStatusCode();
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine($"❌ Error sending URL to server:");
+				Console.WriteLine($"❌ Error sending URL to server: {ex.Message}");
 			}
 		}
 		public static void EnableAutoStartup()

@@ -146,9 +146,8 @@ namespace UsbEncoderBridgeAPI.Helper
  
 
 
-            // This buffer is also handed to the library as the output for the stored lock number.
-            // After that call it holds the card's value, not the requested one.
-            byte[] LockNoBuf = Encoding.ASCII.GetBytes(LockNo);
+            // Output for the stored lock number: empty, so no byte of the requested one is left in it.
+            byte[] LockNoBuf = new byte[16];
 
 
             byte rfidChannel = UsbType;
@@ -206,7 +205,7 @@ namespace UsbEncoderBridgeAPI.Helper
                                 }
                                 else
                                 {
-                                Console.WriteLine("Guest LockNo: " + Encoding.ASCII.GetString(LockNoBuf));
+                                Console.WriteLine("Guest LockNo: " + storedLockNoStr.TrimEnd('\0'));
                                 }
                     
                             }
@@ -259,10 +258,6 @@ namespace UsbEncoderBridgeAPI.Helper
 public record WriteCardRequest(string RoomNumber, DateTime checkIn, DateTime checkOut);
 
 
-/// <summary>
-/// Unlike the other operations, this path never calls CloseUSB on any return, so the port stays
-/// open after success or failure.
-/// </summary>
 public static int WriteGuestCard(string roomNumber, DateTime checkIn, DateTime checkOut)
     {
         byte rfidChannel = UsbType;
@@ -274,69 +269,76 @@ public static int WriteGuestCard(string roomNumber, DateTime checkIn, DateTime c
             return iType;
         }
 
-        // First, read the card to check LockNo
-        byte[] buffer = new byte[1024];
-        iType = ReadCard(rfidChannel, buffer);
-        if (iType != 0)
+        try
         {
-            Console.WriteLine("No card detected. ReadCard returned: " + iType);
+            // First, read the card to check LockNo
+            byte[] buffer = new byte[1024];
+            iType = ReadCard(rfidChannel, buffer);
+            if (iType != 0)
+            {
+                Console.WriteLine("No card detected. ReadCard returned: " + iType);
+                return iType;
+            }
+
+            // Convert card data to string
+            string cardDataStr = Encoding.ASCII.GetString(buffer).Trim('\0');
+            if (string.IsNullOrWhiteSpace(cardDataStr))
+            {
+                Console.WriteLine("Card detected but empty or unreadable.");
+                return 3;
+            }
+
+            // Optional: check existing LockNo
+            byte[] lockBuf = new byte[8];
+            // The result is not checked. If the read fails, lockBuf stays zeroed, existingLockNo is
+            // empty, and the card counts as free.
+            int lockResult = GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
+            string existingLockNo = Encoding.ASCII.GetString(lockBuf).Trim('\0');
+
+            string LockNo = roomNumber.PadLeft(4, '0').PadRight(8, '0');
+            // Aborts only when the card already holds a different room. A blank card, one reading
+            // "00000000", or one already for this room is rewritten.
+            if (!string.IsNullOrWhiteSpace(existingLockNo) && existingLockNo != "00000000" && existingLockNo != LockNo)
+            {
+                Console.WriteLine("Card already assigned to room: " + existingLockNo + ". Aborting.");
+                return 2;
+            }
+
+            // Erase existing card data
+            EraseCard(cardDataStr);
+
+            // Encodes the stay window as yyMMddHHmm in 24-hour time, e.g. 2025-03-15 14:05 gives
+            // "2503151405". The format already yields ten characters, so the padding never changes it.
+            byte[] BDate = Encoding.ASCII.GetBytes(checkIn.ToString("yyMMddHHmm").PadRight(10,'0')); // Hotel start
+            byte[] EDate = Encoding.ASCII.GetBytes(checkOut.ToString("yyMMddHHmm").PadRight(10,'0'));   // Hotel end
+            byte[] LockNoBytes = Encoding.ASCII.GetBytes(LockNo);
+
+            byte[] card_DATA_STR = new byte[512];
+
+            // Write Guest Key Card
+            iType = GuestCard((byte)rfidChannel, HotelId, 1, 1, 1, 0,
+                               BDate, EDate, LockNoBytes, card_DATA_STR);
+
+            if (iType == 0)
+            {
+                Console.WriteLine("Guest card successfully written!");
+                CreateBeep();
+                Console.WriteLine("Result: " + iType); //iType==0 (Success)
+                // Logs the data read before the erase, not the bytes the write produced.
+                Console.WriteLine("Card Hex: " + cardDataStr); // Card Hex is unique code per RFID card
+            }
+            else
+            {
+                Console.WriteLine("Failed to write guest card. Error code: " + iType);
+            }
+
+
             return iType;
         }
-
-        // Convert card data to string
-        string cardDataStr = Encoding.ASCII.GetString(buffer).Trim('\0');
-        if (string.IsNullOrWhiteSpace(cardDataStr))
+        finally
         {
-            Console.WriteLine("Card detected but empty or unreadable.");
-            return 3;
+            CloseUSB(rfidChannel);
         }
-
-        // Optional: check existing LockNo
-        byte[] lockBuf = new byte[8];
-        // The result is not checked. If the read fails, lockBuf stays zeroed, existingLockNo is
-        // empty, and the card counts as free.
-        int lockResult = GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
-        string existingLockNo = Encoding.ASCII.GetString(lockBuf).Trim('\0');
-
-        string LockNo = roomNumber.PadLeft(4, '0').PadRight(8, '0');
-        // Aborts only when the card already holds a different room. A blank card, one reading
-        // "00000000", or one already for this room is rewritten.
-        if (!string.IsNullOrWhiteSpace(existingLockNo) && existingLockNo != "00000000" && existingLockNo != LockNo)
-        {
-            Console.WriteLine("Card already assigned to room: " + existingLockNo + ". Aborting.");
-            return 2;
-        }
-
-        // Erase existing card data
-        EraseCard(cardDataStr);
-
-        // Encodes the stay window as yyMMddHHmm in 24-hour time, e.g. 2025-03-15 14:05 gives
-        // "2503151405". The format already yields ten characters, so the padding never changes it.
-        byte[] BDate = Encoding.ASCII.GetBytes(checkIn.ToString("yyMMddHHmm").PadRight(10,'0')); // Hotel start
-        byte[] EDate = Encoding.ASCII.GetBytes(checkOut.ToString("yyMMddHHmm").PadRight(10,'0'));   // Hotel end
-        byte[] LockNoBytes = Encoding.ASCII.GetBytes(LockNo);
-
-        byte[] card_DATA_STR = new byte[512];
-
-        // Write Guest Key Card
-        iType = GuestCard((byte)rfidChannel, HotelId, 1, 1, 1, 0,
-                           BDate, EDate, LockNoBytes, card_DATA_STR);
-
-        if (iType == 0)
-        {
-            Console.WriteLine("Guest card successfully written!");
-            CreateBeep();
-            Console.WriteLine("Result: " + iType); //iType==0 (Success)
-            // Logs the data read before the erase, not the bytes the write produced.
-            Console.WriteLine("Card Hex: " + cardDataStr); // Card Hex is unique code per RFID card
-        }
-        else
-        {
-            Console.WriteLine("Failed to write guest card. Error code: " + iType);
-        }
-
-
-        return iType;
     }
 
 
