@@ -194,18 +194,18 @@ namespace UsbEncoderBridgeAPI.Helper
                             // card, whatever the library's own code was.
                             if (lockResult == 0)
                             {
-                                string storedLockNoStr = Encoding.ASCII.GetString(LockNoBuf);
+                                string storedLockNoStr = Encoding.ASCII.GetString(LockNoBuf).TrimEnd('\0');
 
                                 // Exact match against the padded form, so "12" and "0012" count as
                                 // the same room but "12" and "120" do not.
-                                if (storedLockNoStr.TrimEnd('\0') != LockNo)
+                                if (storedLockNoStr != LockNo)
                                 {
                                     Console.WriteLine("Configured Room Number On The Detected RFID Card is not " + RoomNumber);
                                     return 2;
                                 }
                                 else
                                 {
-                                Console.WriteLine("Guest LockNo: " + storedLockNoStr.TrimEnd('\0'));
+                                Console.WriteLine("Guest LockNo: " + storedLockNoStr);
                                 }
                     
                             }
