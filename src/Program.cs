@@ -25,11 +25,7 @@ public class Program
         
 		app.MapPost("/api/writecard", (ProUsbHelper.WriteCardRequest req) =>
         {
-            string RoomNumber = req.RoomNumber;
-            DateTime checkIn= req.checkIn;
-            DateTime checkOut = req.checkOut;
-
-			int temp = ProUsbHelper.WriteGuestCard(RoomNumber, checkIn, checkOut); return temp;
+			return ProUsbHelper.WriteGuestCard(req.RoomNumber, req.checkIn, req.checkOut);
         });
 		app.MapPost("/api/assignroomtocardunsafe", (ProUsbHelper.WriteCardRequest req) =>
 		{
@@ -37,8 +33,7 @@ public class Program
 			{
 				return -1; // invalid request, you can return a custom error code
 			}
-            int temp = ProUsbHelper.AssignRoomToCardUnSafe(req.RoomNumber);
-			return temp;
+			return ProUsbHelper.AssignRoomToCardUnSafe(req.RoomNumber);
 		});
 
 
@@ -114,7 +109,6 @@ public class Program
 				}
 				// if ok get checkout datetime and send back
 				StringBuilder checkOutDateTime = new StringBuilder(16);
-				StringBuilder defDateStr = new StringBuilder(16);
 				ret = ProUsbHelper.GetGuestETimeByCardDataStr(hotelId, cardData, checkOutDateTime);
 
 				if (ret == (int)RetVal.RET_SUCCEED)
@@ -155,11 +149,10 @@ public class Program
 			// Choose encoder index (0 or 1)
 			byte encoderId = 1;
 
-			int retVal = (int)ProUsbHelper.RetVal.RET_SUCCEED;
-			int wrongKeyID = 1;
+			int hotelId = 1;
 
 			// Initialize encoder/device
-			retVal = ProUsbHelper.initializeUSB(encoderId);
+			int retVal = ProUsbHelper.initializeUSB(encoderId);
 			if (retVal != (int)ProUsbHelper.RetVal.RET_SUCCEED)
 			{
 				Console.WriteLine($"initializeUSB failed: {retVal}");
@@ -200,7 +193,7 @@ public class Program
 				cardDataForDll[cardDataForDll.Length - 1] = 0; // null terminator
 
 				// Call CardErase
-				retVal = ProUsbHelper.CardErase(encoderId, wrongKeyID, cardDataForDll);
+				retVal = ProUsbHelper.CardErase(encoderId, hotelId, cardDataForDll);
 				if (retVal == (int)ProUsbHelper.RetVal.RET_SUCCEED)
 				{
 					Console.WriteLine("CardErase succeeded (card erased).");
