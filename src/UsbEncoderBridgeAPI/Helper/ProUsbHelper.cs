@@ -262,22 +262,22 @@ public static int WriteGuestCard(string roomNumber, DateTime checkIn, DateTime c
     {
         byte rfidChannel = UsbType;
 
-        int iType = initializeUSB(rfidChannel);
-        if (iType != 0)
+        int result = initializeUSB(rfidChannel);
+        if (result != 0)
         {
-            Console.WriteLine("USB initialization failed: " + iType);
-            return iType;
+            Console.WriteLine("USB initialization failed: " + result);
+            return result;
         }
 
         try
         {
             // First, read the card to check LockNo
             byte[] buffer = new byte[1024];
-            iType = ReadCard(rfidChannel, buffer);
-            if (iType != 0)
+            result = ReadCard(rfidChannel, buffer);
+            if (result != 0)
             {
-                Console.WriteLine("No card detected. ReadCard returned: " + iType);
-                return iType;
+                Console.WriteLine("No card detected. ReadCard returned: " + result);
+                return result;
             }
 
             // Convert card data to string
@@ -292,7 +292,7 @@ public static int WriteGuestCard(string roomNumber, DateTime checkIn, DateTime c
             byte[] lockBuf = new byte[8];
             // The result is not checked. If the read fails, lockBuf stays zeroed, existingLockNo is
             // empty, and the card counts as free.
-            int lockResult = GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
+            GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
             string existingLockNo = Encoding.ASCII.GetString(lockBuf).Trim('\0');
 
             string LockNo = roomNumber.PadLeft(4, '0').PadRight(8, '0');
@@ -313,27 +313,27 @@ public static int WriteGuestCard(string roomNumber, DateTime checkIn, DateTime c
             byte[] EDate = Encoding.ASCII.GetBytes(checkOut.ToString("yyMMddHHmm").PadRight(10,'0'));   // Hotel end
             byte[] LockNoBytes = Encoding.ASCII.GetBytes(LockNo);
 
-            byte[] card_DATA_STR = new byte[512];
+            byte[] cardHexStr = new byte[512];
 
             // Write Guest Key Card
-            iType = GuestCard((byte)rfidChannel, HotelId, 1, 1, 1, 0,
-                               BDate, EDate, LockNoBytes, card_DATA_STR);
+            result = GuestCard(rfidChannel, HotelId, CardIndex, 1, 1, 0,
+                               BDate, EDate, LockNoBytes, cardHexStr);
 
-            if (iType == 0)
+            if (result == 0)
             {
                 Console.WriteLine("Guest card successfully written!");
                 CreateBeep();
-                Console.WriteLine("Result: " + iType); //iType==0 (Success)
+                Console.WriteLine("Result: " + result);
                 // Logs the data read before the erase, not the bytes the write produced.
                 Console.WriteLine("Card Hex: " + cardDataStr); // Card Hex is unique code per RFID card
             }
             else
             {
-                Console.WriteLine("Failed to write guest card. Error code: " + iType);
+                Console.WriteLine("Failed to write guest card. Error code: " + result);
             }
 
 
-            return iType;
+            return result;
         }
         finally
         {
@@ -390,24 +390,23 @@ if (result != 0)
 
             Console.WriteLine("Card detected. Assigning room...");
             // Initialize "Room Key Card With LockNo(LockNo)" with "LockNo".
-            byte[] card_DATA_STR1 = new byte[512];
-            // The company id is the literal 1, not HotelId, and the fourth argument is 0 where the
-            // safe path passes 1.
-            int result1 = GuestCard((byte)rfidChannel, 1, 1, 0, 1, 0,
-                                         BDate, EDate, LockNoBuf, card_DATA_STR1);
+            byte[] cardHexStr = new byte[512];
+            // The fourth argument is 0 where the safe path passes 1.
+            result = GuestCard(rfidChannel, HotelId, CardIndex, 0, 1, 0,
+                                         BDate, EDate, LockNoBuf, cardHexStr);
 
             
 
-            Console.WriteLine("Result: " + result1);
+            Console.WriteLine("Result: " + result);
             Console.WriteLine("Card Hex: " + cardDataStr); // Card Hex is unique code per RFID card
             
-            if (result1 == 0)
+            if (result == 0)
             {
                 CreateBeep();
             }
             
 
-            return result1;
+            return result;
             } 
             
             
@@ -463,11 +462,11 @@ if (result != 0)
             }
 
 
-             // --- New safety check: check if card is already assigned ---
+             // Check if the card is already assigned
             byte[] lockBuf = new byte[8];
             // The result is ignored. A failed lookup leaves lockBuf zeroed, so the card is treated
             // as unassigned and gets written.
-            int lockResult = GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
+            GetGuestLockNoByCardDataStr(HotelId, cardDataStr, lockBuf);
             string existingLockNo = Encoding.ASCII.GetString(lockBuf).Trim('\0');
 
             if (!string.IsNullOrWhiteSpace(existingLockNo) && existingLockNo != "00000000") // card already has a lock
@@ -483,28 +482,28 @@ if (result != 0)
 
 
             
-                byte[] BDate1 = Encoding.ASCII.GetBytes("0000000000"); // Hotel start date
-                byte[] EDate1 = Encoding.ASCII.GetBytes("0000000000"); // Hotel end date
+                byte[] BDate = Encoding.ASCII.GetBytes("0000000000"); // Hotel start date
+                byte[] EDate = Encoding.ASCII.GetBytes("0000000000"); // Hotel end date
 
-                byte[] card_DATA_STR1 = new byte[512];
-                int result1 = GuestCard((byte)rfidChannel, 1, 1, 1, 1, 0,
-                                             BDate1, EDate1, LockNoBuf, card_DATA_STR1);
+                byte[] cardHexStr = new byte[512];
+                result = GuestCard(rfidChannel, HotelId, CardIndex, 1, 1, 0,
+                                             BDate, EDate, LockNoBuf, cardHexStr);
 
                 
 
-                Console.WriteLine("Result: " + result1);
+                Console.WriteLine("Result: " + result);
                 // Shows the data string the library produced for the new card, cut at its first
                 // NUL.
-                Console.WriteLine("Card Hex: " + BytesToNullTerminatedString(card_DATA_STR1));
+                Console.WriteLine("Card Hex: " + BytesToNullTerminatedString(cardHexStr));
                 
-                if (result1 == 0)
+                if (result == 0)
                 {
                     CreateBeep();
                 }
             
 
 
-            return result1;
+            return result;
             } 
             
             
@@ -520,9 +519,9 @@ if (result != 0)
         public static void CreateBeep()
         {
             // Beep length as passed to the library. Its unit is defined by the library.
-            byte BuzzerKey = 100;
+            byte beepLength = 100;
             // Assumes the port is already open. It is called only from inside open sessions.
-            int result = Buzzer(UsbType, BuzzerKey);
+            int result = Buzzer(UsbType, beepLength);
             if (result == 0)
             {
                 Console.WriteLine("Buzzer true.");
