@@ -81,15 +81,15 @@ namespace UsbEncoderBridgeAPI
             if (string.IsNullOrEmpty(yyMMddhhmm) || yyMMddhhmm.Length != 10) return false;
 
             if (!int.TryParse(yyMMddhhmm.Substring(0, 2), out int yy)) return false;
-            if (!int.TryParse(yyMMddhhmm.Substring(2, 2), out int mm)) return false;
+            if (!int.TryParse(yyMMddhhmm.Substring(2, 2), out int MM)) return false;
             if (!int.TryParse(yyMMddhhmm.Substring(4, 2), out int dd)) return false;
             if (!int.TryParse(yyMMddhhmm.Substring(6, 2), out int hh)) return false;
-            if (!int.TryParse(yyMMddhhmm.Substring(8, 2), out int ss)) return false;
+            if (!int.TryParse(yyMMddhhmm.Substring(8, 2), out int mm)) return false;
 
             int year = 2000 + yy;
             try
             {
-                dt = new DateTime(year, mm, dd, hh, ss, 0);
+                dt = new DateTime(year, MM, dd, hh, mm, 0);
                 return true;
             }
             catch
@@ -173,7 +173,7 @@ namespace UsbEncoderBridgeAPI
                         return 3;
                     }
                     
-                    // STEP 2: Guest eTime (checkout datetime)
+                    // Guest eTime (checkout datetime)
                     var eTimeSb = new StringBuilder(16);
                     // The checkout time is only logged. A missing or unparseable time still lets
                     // the method return 0.
@@ -240,10 +240,10 @@ namespace UsbEncoderBridgeAPI
             // match the string VerifyCard compares against.
             byte[] LockNo = Encoding.ASCII.GetBytes(RoomNumber);
 
-            // 3. Capture hex output
+            // Capture hex output
             StringBuilder cardHex = new StringBuilder(256);  // Need to return this value saw the funcrion getlslockno needs the carHex value
 
-            // 4. Make sure the VB6 byte types match your C# byte[] parameters
+            // Make sure the VB6 byte types match your C# byte[] parameters
             //If using byte, use a byte value:
             byte usbDetectedKey = 1;  // This 1 means the USB is detected
             int dlsCoID = 1;          // This 1 means the DlsCoID of the location it will be 1
@@ -329,10 +329,10 @@ namespace UsbEncoderBridgeAPI
             byte[] BDate = Encoding.ASCII.GetBytes(CheckIn);
             byte[] EDate = Encoding.ASCII.GetBytes(CheckOut);
             byte[] LockNo = Encoding.ASCII.GetBytes(RoomNumber);
-            // 3. Capture hex output
+            // Capture hex output
             StringBuilder cardHex = new StringBuilder(256);  // Need to return this value saw the funcrion getlslockno needs the carHex value
 
-            // 4. Make sure the VB6 byte types match your C# byte[] parameters
+            // Make sure the VB6 byte types match your C# byte[] parameters
             //If using byte, use a byte value:
             byte usbDetectedKey = 1;  // This 1 means the USB is detected
             int dlsCoID = 1;          // This 1 means the DlsCoID of the location it will be 1
@@ -466,7 +466,7 @@ namespace UsbEncoderBridgeAPI
             // must hold the full version text.
             StringBuilder bufVer = new StringBuilder(MAX_BUF);
 
-            int rc = (GetDLLVersion(bufVer));
+            int rc = GetDLLVersion(bufVer);
             if (rc == 0)
             {
                 // Convert StringBuilder to a proper VB6-style string
