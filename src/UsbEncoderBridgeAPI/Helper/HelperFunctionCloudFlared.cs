@@ -33,11 +33,11 @@ namespace UsbEncoderBridgeAPI.Helper
                     Console.WriteLine("📦 Downloading Cloudflared...");
                     using var client = new HttpClient();
 
-                    string zipUrl =
+                    string downloadUrl =
                      "https://developers.cloudflare.com/cloudflare-one/static/cloudflared-windows-amd64.exe";
 
                     var exePath = Path.Combine(AppContext.BaseDirectory, "cloudflared.exe");
-                    var data = await client.GetByteArrayAsync(zipUrl);
+                    var data = await client.GetByteArrayAsync(downloadUrl);
                     await System.IO.File.WriteAllBytesAsync(exePath, data);
 
                     // ensure Runtime folder exists

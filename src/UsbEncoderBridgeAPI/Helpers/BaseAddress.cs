@@ -14,19 +14,19 @@ public static class BaseAddress
          */
 
         // Default
-        string apiBaseAdress = "";
+        string apiBaseAddress = "";
 
         // Namespace specific static base address.
         if (webHostEnvironment.IsDevelopment())
         {
-            apiBaseAdress = "http://localhost:5119"; // Local API path. Dev use.
+            apiBaseAddress = "http://localhost:5119"; // Local API path. Dev use.
 
         } else {
             
-            apiBaseAdress = "https://hms.example" ; // Live API path.
+            apiBaseAddress = "https://hms.example" ; // Live API path.
         }
 
-        return apiBaseAdress;
+        return apiBaseAddress;
 
 
     }
